@@ -1,0 +1,61 @@
+using System;
+using FistVR;
+using UnityEngine;
+
+namespace Dravirix
+{
+    /// <summary>
+    /// Spawns one extra set of projectiles from every MuzzlePoint each time FireArm fires, on top
+    /// of the weapon's normal shot.
+    /// </summary>
+    public class MultipleMuzzle : MonoBehaviour
+    {
+        public FVRFireArm FireArm;
+        public Transform[] MuzzlePoints;
+        
+
+        public void Hook()
+        {
+            // Subscribes on every call and never unsubscribes; a second call doubles the extra
+            // shots, and a destroyed object stays on the event.
+            GM.CurrentSceneSettings.ShotFiredEvent += this.OnShotFired;
+        }
+
+        public void Awake() => this.Hook();
+
+        public void OnShotFired(FVRFireArm firearm)
+        {
+            // The event fires for every gun in the scene, so only shots from FireArm are handled.
+            if (!(firearm == this.FireArm) || firearm.FChambers == null || firearm.FChambers.Count <= 0)
+                return;
+            // Velocity scale is based on the chamber-to-CurrentMuzzle distance, not the distance
+            // to each MuzzlePoint.
+            float chamberVelMult = AM.GetChamberVelMult(firearm.FChambers[0].RoundType, Vector3.Distance(firearm.FChambers[0].transform.position, firearm.CurrentMuzzle.position));
+            // Drop and drift are scaled by 0.0166667 (1/60) before being used as rotation angles.
+            float pitchAdd = firearm.GetCombinedFixedDrop(firearm.AccuracyClass) * 0.0166667f;
+            Vector2 vector2 = firearm.GetCombinedFixedDrift(firearm.AccuracyClass) * 0.0166667f;
+            // Spawns NumProjectiles × MuzzlePoints.Length projectiles; e.g. 8 pellets over 2
+            // points gives 16.
+            for (int index1 = 0; index1 < firearm.FChambers[0].GetRound().NumProjectiles; ++index1)
+            {
+                float deviation = firearm.FChambers[0].GetRound().ProjectileSpread + firearm.m_internalMechanicalMOA + firearm.GetCombinedMuzzleDeviceAccuracy();
+                if (firearm.FChambers[0].GetRound().BallisticProjectilePrefab != null)
+                {
+                    for (int index2 = 0; index2 < MuzzlePoints.Length; index2++)
+                    {
+                        Transform Muzzle = MuzzlePoints[index2];
+                        // Spawns 5 mm behind the muzzle point along its forward axis.
+                        Vector3 point = Muzzle.forward * 0.005f;
+                        GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(firearm.FChambers[0].GetRound().BallisticProjectilePrefab, Muzzle.position - point, Muzzle.rotation);
+                        // The mean of three unit-circle samples biases spread toward the centre
+                        // while keeping it within the deviation radius.
+                        Vector2 vector2_1 = ((UnityEngine.Random.insideUnitCircle + UnityEngine.Random.insideUnitCircle + UnityEngine.Random.insideUnitCircle) * 0.333333343f) * deviation;
+                        gameObject.transform.Rotate(new Vector3(vector2_1.x + vector2.y + pitchAdd, vector2_1.y + vector2.x, 0.0f));
+                        BallisticProjectile component = gameObject.GetComponent<BallisticProjectile>();
+                        component.Fire(component.MuzzleVelocityBase * firearm.FChambers[0].ChamberVelocityMultiplier * 1f * chamberVelMult, gameObject.transform.forward, firearm, true);
+                    }
+                }
+            }
+        }
+    }
+}
