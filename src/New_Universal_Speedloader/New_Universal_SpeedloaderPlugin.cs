@@ -1,9 +1,6 @@
 using System.IO;
 using System.Reflection;
-using RootMotion.FinalIK;      // for IK stuff (not used here)
 using FistVR;			       // for most things in-game (e.g., FVRFireArm, and the like)
-using Valve.VR.InteractionSystem; //for other things (e.g., Hands, and the like)
-using Valve.VR;			       // even more general functions (e.g., spline stuff, and the like)
 using UnityEngine; 	           // for all most all Unity stuff (e.g., transforms, gameobjects, and the like)
 using OtherLoader;
 using HarmonyLib;
