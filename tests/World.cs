@@ -50,6 +50,13 @@ namespace Tests
             return hand;
         }
 
+        /// <summary>Calls a message the editor or engine sends, by name.</summary>
+        protected static void Call(object target, string message)
+        {
+            target.GetType().GetMethod(message, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
+                | System.Reflection.BindingFlags.NonPublic).Invoke(target, null);
+        }
+
         protected static AudioClip Clip(string name) { return new AudioClip { name = name }; }
 
         protected static int Played(AudioClip clip)
