@@ -51,10 +51,10 @@ namespace Tests
         }
 
         /// <summary>Calls a message the editor or engine sends, by name.</summary>
-        protected static void Call(object target, string message)
+        protected static void Call(object target, string message, params object[] args)
         {
             target.GetType().GetMethod(message, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                | System.Reflection.BindingFlags.NonPublic).Invoke(target, null);
+                | System.Reflection.BindingFlags.NonPublic).Invoke(target, args);
         }
 
         protected static AudioClip Clip(string name) { return new AudioClip { name = name }; }

@@ -44,6 +44,11 @@ namespace UnityEngine
             return (T)(Object)copy;
         }
 
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            return EngineLoop.s_objects.Where(go => go.activeInHierarchy).SelectMany(go => go.m_components.OfType<T>()).ToArray();
+        }
+
         public static void Destroy(Object obj) { Destroy(obj, 0f); }
 
         public static void Destroy(Object obj, float t)
