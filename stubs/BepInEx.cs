@@ -8,24 +8,20 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
-        public string GUID { get; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { this.DependencyGUID = DependencyGUID; }
-        public string DependencyGUID { get; }
+        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { }
     }
 
     /// <summary>A plug-in's component; its Logger is named after the plug-in, as the loader does.</summary>

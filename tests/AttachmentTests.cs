@@ -200,7 +200,9 @@ namespace Tests
         {
             if (why != "no chambers") { FVRFireArmRound round = ChamberedRound(weapon); if (why == "no prefab") { round.BallisticProjectilePrefab = null; } }
             MultipleMuzzle();
-            GM.CurrentSceneSettings.OnShotFired(why == "other gun" ? new GameObject("Other").AddComponent<FVRFireArm>() : weapon);
+            FVRFireArm shooter = weapon;
+            if (why == "other gun") { shooter = new GameObject("Other").AddComponent<FVRFireArm>(); ChamberedRound(shooter); }
+            GM.CurrentSceneSettings.OnShotFired(shooter);
             Assert.DoesNotContain(Object.FindObjectsOfType<BallisticProjectile>(), p => p.Fired);
         }
 

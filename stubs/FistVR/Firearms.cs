@@ -7,7 +7,7 @@ using UnityEngine;
 namespace FistVR
 {
     public enum FireArmRoundType { a10_7JSH40, a12gaShotgun, a20gaShotgun, a357Magnum, a45_70Govt }
-    public enum FireArmRoundClass { FMJ, AP, Buckshot, Slug }
+    public enum FireArmRoundClass { FMJ, AP, Buckshot }
     public enum FirearmAudioEventType { MagazineIn, MagazineOut, MagazineInsertRound, MagazineEjectRound }
     public enum FVRFireArmMechanicalAccuracyClass { None, Tight, Loose }
     public enum MuzzleEffectSize { Standard, Large }

@@ -7,13 +7,13 @@ using UnityEngine;
 
 namespace FistVR
 {
-    public enum FVRPooledAudioType { Generic, GenericClose, Impact }
-    public enum ImpactType { Generic, Knife, Sword, Axe }
-    public enum MatSoundType { Generic, Metal, HardSurface, Wood }
-    public enum AudioImpactIntensity { Light, Medium, Hard }
-    public enum BallisticImpactEffectType { None, Sparks, Dust }
-    public enum BulletHoleDecalType { None, Metal, Wood }
-    public enum ImpactEffectMagnitude { Small, Medium, Large }
+    public enum FVRPooledAudioType { GenericClose, Impact }
+    public enum ImpactType { Knife }
+    public enum MatSoundType { Metal, HardSurface, Wood }
+    public enum AudioImpactIntensity { Medium, Hard }
+    public enum BallisticImpactEffectType { None, Sparks }
+    public enum BulletHoleDecalType { None, Metal }
+    public enum ImpactEffectMagnitude { Small, Medium }
 
     [Serializable]
     public class AudioEvent
@@ -42,7 +42,7 @@ namespace FistVR
 
     public class Damage
     {
-        public enum DamageClass { Abstract, Projectile, Melee }
+        public enum DamageClass { Abstract, Projectile }
 
         public DamageClass Class;
         public float Dam_TotalKinetic, Dam_Blunt, Dam_Piercing, Dam_Thermal, Dam_TotalEnergetic;

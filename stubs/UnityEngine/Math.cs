@@ -12,7 +12,6 @@ namespace UnityEngine
         public float magnitude { get { return (float)Math.Sqrt(x * x + y * y); } }
         public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
         public static Vector2 operator *(Vector2 a, float d) { return new Vector2(a.x * d, a.y * d); }
-        public override string ToString() { return "(" + x.ToString("F2") + ", " + y.ToString("F2") + ")"; }
     }
 
     public struct Vector3
@@ -57,7 +56,6 @@ namespace UnityEngine
             return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / d, -1f, 1f)) * Mathf.Rad2Deg;
         }
 
-        public override string ToString() { return ToString("F2"); }
         public string ToString(string format)
         {
             return "(" + x.ToString(format) + ", " + y.ToString(format) + ", " + z.ToString(format) + ")";

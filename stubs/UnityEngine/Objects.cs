@@ -19,7 +19,6 @@ namespace UnityEngine
 
         public virtual string name { get { return m_name; } set { m_name = value; } }
         public int GetInstanceID() { return m_id; }
-        public override string ToString() { return name; }
 
         // A destroyed object compares equal to null, as in Unity.
         public static bool operator ==(Object a, Object b)
@@ -30,8 +29,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-
-        public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null); }
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
@@ -67,8 +64,6 @@ namespace UnityEngine
         internal bool m_activeSelf = true;
         readonly Transform m_transform;
         public int layer;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -112,9 +107,6 @@ namespace UnityEngine
             foreach (Component c in m_components) { if (c is T t && !c.m_destroyed) { return t; } }
             return default(T);
         }
-
-        public T GetComponentInParent<T>() { return m_transform.GetComponentInParent<T>(); }
-        public T[] GetComponentsInChildren<T>(bool includeInactive) { return m_transform.GetComponentsInChildren<T>(includeInactive); }
     }
 
     public class Component : Object

@@ -33,7 +33,6 @@ namespace UnityEngine
 
     public abstract class Collider : Component
     {
-        public bool enabled = true;
         public bool isTrigger;
         public PhysicMaterial sharedMaterial;
 
@@ -113,7 +112,7 @@ namespace UnityEngine
         {
             return EngineLoop.s_objects.Where(go => go.activeInHierarchy && (layerMask & (1 << go.layer)) != 0)
                 .SelectMany(go => go.m_components.OfType<Collider>())
-                .Where(c => c.enabled && !c.m_destroyed && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
+                .Where(c => !c.m_destroyed && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
         }
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance,

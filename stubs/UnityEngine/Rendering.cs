@@ -23,14 +23,11 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         Color32[] m_pixels;
-        public readonly int width, height;
         public FilterMode filterMode;
         public TextureWrapMode wrapMode;
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.width = width;
-            this.height = height;
             m_pixels = new Color32[width * height];
         }
 
