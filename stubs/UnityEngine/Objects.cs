@@ -32,13 +32,13 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            return (T)(Object)EngineLoop.Clone((GameObject)(Object)original, parent);
+            GameObject o = (GameObject)(Object)original;
+            return (T)(Object)EngineLoop.Clone(o, parent, o.transform.position, o.transform.rotation, false);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            GameObject copy = EngineLoop.Clone((GameObject)(Object)original, null, position, rotation);
-            return (T)(Object)copy;
+            return (T)(Object)EngineLoop.Clone((GameObject)(Object)original, null, position, rotation, true);
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object
@@ -304,17 +304,7 @@ namespace UnityEngine
             go.transform.SetParent(null, false);
         }
 
-        internal static GameObject Clone(GameObject original, Transform parent)
-        {
-            return Clone(original, parent, original.transform.position, original.transform.rotation, false);
-        }
-
-        internal static GameObject Clone(GameObject original, Transform parent, Vector3 position, Quaternion rotation)
-        {
-            return Clone(original, parent, position, rotation, true);
-        }
-
-        static GameObject Clone(GameObject original, Transform parent, Vector3 position, Quaternion rotation, bool placed)
+        internal static GameObject Clone(GameObject original, Transform parent, Vector3 position, Quaternion rotation, bool placed)
         {
             Dictionary<Object, Object> map = new Dictionary<Object, Object>();
             GameObject root = CopyStructure(original, map);
