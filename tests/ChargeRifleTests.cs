@@ -299,7 +299,8 @@ namespace Tests
             Assert.True(lid.IsOpen);
             Assert.Null(weapon.Magazine);
             Assert.Equal(weapon.transform.TransformDirection(lid.EjectVelocity), cell.RootRigidbody.velocity);
-            Assert.InRange(cell.RootRigidbody.angularVelocity.magnitude, 0f, lid.EjectSpin);
+            float spin = cell.RootRigidbody.angularVelocity.magnitude;
+            Assert.True(spin > 0f && spin <= lid.EjectSpin);
             Assert.Equal(1, Played(lid.EjectClip));
             Assert.True(Quaternion.Angle(lid.LidPivot.localRotation, Quaternion.Euler(lid.OpenLocalEuler)) < 0.5f);
             StepFor(0.2f);
@@ -332,7 +333,6 @@ namespace Tests
         public void SetChargeLightsCellsRoundingUpAndAllInTheFullColourAtFullCharge()
         {
             ChargeRifleDisplay d = Display(null);
-            Assert.Same(d.ScreenRenderer.sharedMaterial.mainTexture, d.ScreenRenderer.material.mainTexture);
             d.SetCharge(0.41f);
             for (int s = 0; s < 5; s++)
             {

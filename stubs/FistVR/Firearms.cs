@@ -124,14 +124,12 @@ namespace FistVR
         /// <summary>What Fire was called with; Fired stays false until then.</summary>
         public bool Fired;
         public float FiredVelocity;
-        public Vector3 FiredDirection;
         public FVRFireArm FiredFrom;
 
         public void Fire(float muzzleVelocity, Vector3 firingDir, FVRFireArm firearm, bool isPlayerFired)
         {
             Fired = true;
             FiredVelocity = muzzleVelocity;
-            FiredDirection = firingDir;
             FiredFrom = firearm;
         }
     }

@@ -8,7 +8,7 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum ForceMode { VelocityChange }
 
     public struct LayerMask
     {
@@ -69,7 +69,6 @@ namespace UnityEngine
         public Vector3 velocity;
         public Vector3 angularVelocity;
         public bool isKinematic;
-        public float mass = 1f;
 
         public Vector3 GetPointVelocity(Vector3 worldPoint)
         {
@@ -78,9 +77,8 @@ namespace UnityEngine
 
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode)
         {
-            Vector3 change = mode == ForceMode.VelocityChange || mode == ForceMode.Acceleration ? force : force / mass;
-            velocity += change;
-            angularVelocity += Vector3.Cross(position - transform.position, change);
+            velocity += force;
+            angularVelocity += Vector3.Cross(position - transform.position, force);
         }
     }
 
