@@ -394,9 +394,6 @@ namespace Dravirix
         private void CancelCharge(bool playSound)
         {
             if (IsCharging) EndCharge(playSound);
-            // This drains by one frame only; repeated calls from Update drain the charge over
-            // ChargeDecayTime.
-            _charge = Mathf.MoveTowards(_charge, 0f, Time.deltaTime / Mathf.Max(0.01f, ChargeDecayTime));
         }
 
         private void UpdateTicks()

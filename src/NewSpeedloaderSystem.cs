@@ -261,7 +261,6 @@ namespace Dravirix
             // The nose is stored in the loader's own space, so later snaps place this point, not
             // the pivot, on the port.
             _localNose = transform.InverseTransformPoint(PointEnd.position);
-            _plungerHome = Plunger.localPosition;
             _plungerHomeRootLocal = transform.InverseTransformPoint(Plunger.position);
 
             // Default the thickness targets to the tube when none were wired up.
@@ -345,6 +344,7 @@ namespace Dravirix
 
             _clip.IsDropInLoadable = AllowDropInLoad;
             EnsureVisualRoot();
+            _plungerHome = Plunger.localPosition;
 
             _manualBaseLocal = Vector3.down;
             AdoptCaliberFromLoadedRounds();

@@ -223,13 +223,16 @@ namespace Tests
         }
 
         [Fact]
-        public void LettingGoOfTheGunEndsTheChargeSilently()
+        public void LettingGoOfTheGunEndsTheChargeSilentlyAndDrainsItOverTheDecayTime()
         {
             Pull(1f);
             StepFor(0.4f);
             weapon.m_hand = null;
             Step();
             Assert.False(rifle.IsCharging);
+            float charge = rifle.Charge;
+            StepFor(0.1f);
+            Assert.Equal(charge - 0.2f, rifle.Charge, 2);
             Assert.Equal(0, Played(chargeDown));
         }
 

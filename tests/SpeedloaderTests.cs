@@ -354,13 +354,18 @@ namespace Tests
             Assert.Equal((FireArmRoundType.a20gaShotgun, 2), (clip.RoundType, clip.m_numRounds));
         }
 
-        [Fact]
-        public void PlungerSlidesByTheEmptiedFractionOfTheStroke()
+        // Nested: the plunger is a child named Handle under Handle, as the Plunger tooltip names it.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void PlungerSlidesByTheEmptiedFractionOfTheStroke(bool nested)
         {
-            clip = Loader(1);
+            clip = Loader(1, active: false);
+            if (nested) { Child("Handle", clip.transform.Find("Handle"), new Vector3(0f, 0f, -0.01f)); }
+            clip.gameObject.SetActive(true);
             clip.GetComponent<NewSpeedloaderSystem>().PlungerSpeed = 0f;
             Step();
-            Assert.Equal(-0.12f + 0.236f * 0.75f, clip.transform.Find("VisualRoot/Handle").localPosition.z, 4);
+            Assert.Equal((nested ? -0.13f : -0.12f) + 0.236f * 0.75f, clip.transform.Find("VisualRoot/Handle").localPosition.z, 4);
         }
 
         [Fact]
