@@ -91,11 +91,11 @@ namespace Dravirix
         {
             float dt = Time.deltaTime;
 
-            // Opening is only checked while closed. Open() sets IsOpen, so the open branch first
-            // runs on the next frame.
+            // Opening is only checked while closed, and not within SlapCooldown of the last close.
+            // Open() sets IsOpen, so the open branch first runs on the next frame.
             if (!IsOpen)
             {
-                if (CanOpenNow()) Open();
+                if (Time.time - _lastCloseTime > SlapCooldown && CanOpenNow()) Open();
             }
             else
             {

@@ -37,6 +37,7 @@ namespace Dravirix
         float _lastLevel = -1f;
         bool _lastReload;
         float _nextRepaint;
+        Material _mat;
 
         void Awake()
         {
@@ -59,8 +60,8 @@ namespace Dravirix
             if (ScreenRenderer != null)
             {
                 // Renderer.material returns a per-renderer instance, so the texture is not pushed
-                // into the shared material.
-                Material m = ScreenRenderer.material;
+                // into the shared material. The instance is destroyed in OnDestroy.
+                Material m = _mat = ScreenRenderer.material;
                 if (m != null)
                 {
                     if (m.HasProperty("_MainTex")) m.mainTexture = _tex;
@@ -231,9 +232,10 @@ namespace Dravirix
 
         void OnDestroy()
         {
-            // A texture created at runtime is not freed with the component, so it is destroyed
-            // here.
+            // A texture or material instance created at runtime is not freed with the component,
+            // so both are destroyed here.
             if (_tex != null) Object.Destroy(_tex);
+            if (_mat != null) Object.Destroy(_mat);
         }
     }
 }

@@ -33,14 +33,14 @@ namespace Dravirix
                 return;
             }
             SM.PlayCoreSound(FVRPooledAudioType.GenericClose, AudEvent_Toggle, GameObject.transform.position);
-            // The wrap uses the shortest Materials array, so with lengths 3 and 5 the shared index
-            // only runs 0,1,2 and the longer set never shows its last two materials.
+            // The wrap uses the longest Materials array, so every set reaches all its materials;
+            // ApplyMaterial wraps the index within each shorter set.
             CurMaterialIndex++;
-            // Find the smallest Materials.Length to safely cycle through indices
-            var minLength = MaterialSets.Min(ms => ms.Materials?.Length ?? 0);
-            if (minLength > 0)
+            // Find the largest Materials.Length to cycle through indices
+            var maxLength = MaterialSets.Max(ms => ms.Materials?.Length ?? 0);
+            if (maxLength > 0)
             {
-                CurMaterialIndex = CurMaterialIndex % minLength;
+                CurMaterialIndex = CurMaterialIndex % maxLength;
             }
             else
             {

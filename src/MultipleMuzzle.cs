@@ -16,12 +16,14 @@ namespace Dravirix
 
         public void Hook()
         {
-            // Subscribes on every call and never unsubscribes; a second call doubles the extra
-            // shots, and a destroyed object stays on the event.
+            // Subscribes on every call; a second call doubles the extra shots. OnDestroy
+            // unsubscribes.
             GM.CurrentSceneSettings.ShotFiredEvent += this.OnShotFired;
         }
 
         public void Awake() => this.Hook();
+
+        public void OnDestroy() => GM.CurrentSceneSettings.ShotFiredEvent -= this.OnShotFired;
 
         public void OnShotFired(FVRFireArm firearm)
         {

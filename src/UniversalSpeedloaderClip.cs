@@ -90,7 +90,7 @@ namespace Dravirix
             int wantedCap = Mathf.Max(Mathf.Max(1, m_capacity), m_numRounds);
             wantedCap = Mathf.Max(wantedCap, srcCap);
             FVRFireArmClip.FVRLoadedRound[] roundsCopy = new FVRFireArmClip.FVRLoadedRound[wantedCap];
-            // Null source slots stay null in the copy; nothing here refills them.
+            // Null source slots stay null here; EnsureNoNullRoundSlots fills them below.
             for (int i = 0; i < srcCap && i < wantedCap; i++)
             {
                 FVRFireArmClip.FVRLoadedRound r = LoadedRounds[i];
@@ -108,6 +108,7 @@ namespace Dravirix
             copy.LoadedRounds = roundsCopy;
             copy.m_capacity = wantedCap;
             copy.m_numRounds = Mathf.Clamp(m_numRounds, 0, wantedCap);
+            copy.EnsureNoNullRoundSlots();
             NewSpeedloaderSystem srcSystem = GetComponent<NewSpeedloaderSystem>();
             NewSpeedloaderSystem copySystem = spawn.GetComponent<NewSpeedloaderSystem>();
             // Loader state is carried over only when both source and copy have a

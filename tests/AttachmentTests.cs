@@ -126,7 +126,7 @@ namespace Tests
         }
 
         [Fact]
-        public void MaterialSwitchAppliesItsStartAndCyclesEverySetByTheShortest()
+        public void MaterialSwitchAppliesItsStartAndCyclesEverySetByTheLongest()
         {
             Material[] mats = "ABC".Select(c => new Material((Shader)null) { name = c.ToString() }).ToArray();
             Renderer first = Child("Body", weapon.transform, Vector3.zero).gameObject.AddComponent<MeshRenderer>();
@@ -144,8 +144,8 @@ namespace Tests
             go.SetActive(true);
             Assert.Equal(("B (Instance)", "A (Instance)"), (first.sharedMaterial.name, second.sharedMaterial.name));
             skin.SimpleInteraction(hand);
-            Assert.Equal(0, skin.CurMaterialIndex);
-            Assert.Equal(("A (Instance)", "C (Instance)"), (first.sharedMaterial.name, second.sharedMaterial.name));
+            Assert.Equal(2, skin.CurMaterialIndex);
+            Assert.Equal(("C (Instance)", "C (Instance)"), (first.sharedMaterial.name, second.sharedMaterial.name));
             Assert.Contains(SM.Sounds, s => s.Event == skin.AudEvent_Toggle);
         }
 
