@@ -22,7 +22,7 @@ namespace Dravirix
         public void Update()
         {
             // No change is made while unheld, so the muzzle stays wherever it was last set.
-            if (!(Weapon.m_hand == null))
+            if (Weapon.m_hand != null)
             {
                 if (Weapon.m_fireSelectorMode == FireSelectorPosition1)
                 {
