@@ -238,8 +238,8 @@ namespace Dravirix
 
             if (cell.RootRigidbody != null)
             {
-                Vector3 localV = Weapon.transform.TransformDirection(EjectVelocity);
-                cell.RootRigidbody.velocity = localV;
+                Vector3 worldVelocity = Weapon.transform.TransformDirection(EjectVelocity);
+                cell.RootRigidbody.velocity = worldVelocity;
                 // The spin axis is random. Its magnitude is at most EjectSpin radians per second,
                 // since insideUnitSphere has length ≤ 1.
                 cell.RootRigidbody.angularVelocity = Random.insideUnitSphere * EjectSpin;

@@ -75,7 +75,7 @@ namespace Dravirix
         private float _nextLevelIndex;
         private int _lastLevelIndex;
         private bool _waitRelease;
-        private bool _wasHeld;
+        private bool _wasTriggerDown;
         private bool _wasHeldGun;
         private float _burstFade;
 
@@ -302,17 +302,17 @@ namespace Dravirix
             _wasHeldGun = held;
 
             // An open battery lid blocks charging and firing.
-            bool auxIdle = BatteryLid != null && BatteryLid.IsOpen;
+            bool lidOpen = BatteryLid != null && BatteryLid.IsOpen;
 
             bool hasRounds = HasAmmo();
 
             // The click plays only on the press edge, not while the trigger is held. A trigger
             // held through a burst with _waitRelease set stays silent.
-            if (triggerDown && !_wasHeld && !_waitRelease)
+            if (triggerDown && !_wasTriggerDown && !_waitRelease)
             {
                 // A click that will start a charge plays at 0.85 volume. A dry click (no rounds or
                 // lid open) plays at full volume.
-                if (hasRounds && !auxIdle)
+                if (hasRounds && !lidOpen)
                 {
                     PlayOneShot(TriggerClips, MuzzlePos(), 0.85f);
                 }
@@ -322,7 +322,7 @@ namespace Dravirix
                 }
             }
 
-            _wasHeld = triggerDown;
+            _wasTriggerDown = triggerDown;
 
             // This is the re-arm check. The gap between 0.25 (release) and 0.55 (press) is
             // hysteresis, so a trigger resting in between does not re-arm.
@@ -330,7 +330,7 @@ namespace Dravirix
 
             // All four conditions must hold every frame. Losing any one of them (lid opened, last
             // round gone) drops straight into the decay branch.
-            bool canCharge = triggerDown && hasRounds && !auxIdle && !_waitRelease;
+            bool canCharge = triggerDown && hasRounds && !lidOpen && !_waitRelease;
 
             if (canCharge)
             {
@@ -356,7 +356,7 @@ namespace Dravirix
             {
                 // The charge-down sound is suppressed when charging stopped because of no ammo or
                 // an open lid.
-                if (IsCharging) EndCharge(hasRounds && !auxIdle);
+                if (IsCharging) EndCharge(hasRounds && !lidOpen);
                 // The drain rate makes a full charge empty in ChargeDecayTime; 0.5 s from 1.0, so
                 // 0.5 takes 0.25 s.
                 _charge = Mathf.MoveTowards(_charge, 0f, dt / Mathf.Max(0.01f, ChargeDecayTime));
