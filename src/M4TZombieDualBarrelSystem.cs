@@ -19,7 +19,7 @@ namespace Dravirix
         private int MuzzlePosIndex;
         
         // Public arrays
-        public M4TZombieDualBarrelSystem.Muzzles[] MuzzlesIndexes;
+        public Muzzles[] MuzzlesIndexes;
         public AudioEvent AudEvent_Toggle;
         
         // private vars

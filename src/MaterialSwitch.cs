@@ -13,7 +13,7 @@ namespace Dravirix
     {
         // Single references
         public GameObject Base;
-        public MaterialSwitch.MaterialSet[] MaterialSets;
+        public MaterialSet[] MaterialSets;
         public AudioEvent AudEvent_Toggle;
 
         public int CurMaterialIndex = 0;

@@ -13,7 +13,7 @@ namespace Dravirix
     {
         // Single references
         public ClosedBoltWeapon Weapon;
-        public MuzzleSwitch.Muzzles[] MuzzlesIndexes;
+        public Muzzles[] MuzzlesIndexes;
         public AudioEvent AudEvent_Toggle;
 
         /// <summary>

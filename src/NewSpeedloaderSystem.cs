@@ -1062,8 +1062,6 @@ namespace Dravirix
             // Use the gun's own sound when its audio set has clips for the event,
             // otherwise the loader's fallback.
             AudioEvent ev = GunAudioFor(type);
-            // The gun's sound is played only when its set has clips for the event; otherwise the
-            // loader's own clip is played.
             if (ev != null && ev.Clips != null && ev.Clips.Count > 0 && _gun != null)
             {
                 _gun.PlayAudioEvent(type, 1f);

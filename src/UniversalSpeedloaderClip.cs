@@ -1,4 +1,3 @@
-#nullable disable
 using System.Collections.Generic;
 using System.Reflection;
 using FistVR;
